@@ -412,9 +412,9 @@ public sealed class Recorder : IDisposable
         if (!File.Exists(path))
             throw new FileNotFoundException("no such file: " + path);
 
-        using var reader = new AudioFileReader(path);
+        using var reader = new WaveFileReader(path);
 
-        ISampleProvider provider = reader;
+        ISampleProvider provider = reader.ToSampleProvider();
         // A mono file passes unchanged; more than two channels is refused, not downmixed.
         if (provider.WaveFormat.Channels == 2)
             provider = new StereoToMonoSampleProvider(provider);
