@@ -4,8 +4,9 @@ using System.Text;
 namespace Fenvavik.Platform;
 
 /// <summary>
-/// The user32, kernel32 and advapi32 calls shared by the hook, the focus inspector, the window
-/// walk and the input senders. A call only one class makes stays private to that class.
+/// The user32, kernel32 and advapi32 declarations the keyboard hook, the focus inspector and the
+/// window walk are written against, and the input and pointer calls the senders share. A call
+/// only one of the other classes makes stays private to it.
 /// </summary>
 public static class Native
 {
