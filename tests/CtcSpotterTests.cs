@@ -5,10 +5,10 @@ namespace Fenvavik.Tests;
 public class CtcSpotterTests
 {
     /// <summary>
-    /// A model folder the spotter loads: the tiny model, and a tokens.txt whose blank is
-    /// <paramref name="blank"/>. Each mel bin's feature stands highest, over the clip, where a tone
-    /// at that bin's centre plays, so two ids spell words: bin 40 (1722 Hz) and bin 60 (3711 Hz).
-    /// Every other id is unknown, as the frames where tones start and stop go to odd bins.
+    /// A model folder the spotter loads: the tiny model, and a tokens.txt of blank + 1 lines with the
+    /// blank last. The features are standardised per mel bin over the clip, so while a tone at a bin's
+    /// centre plays, that bin stands highest: bins 40 (1722 Hz) and 60 (3711 Hz) spell the two words.
+    /// Every other id is unknown, as silence and the frames where a tone starts or stops go to odd bins.
     /// </summary>
     private static string ModelDir(TempData data, int blank = 79)
     {
