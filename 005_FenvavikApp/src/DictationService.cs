@@ -199,7 +199,7 @@ public sealed class DictationService : IDisposable
     /// </summary>
     private void Dictate(KeyEvent down)
     {
-        var toNotes = down.Slot == HotkeySlot.Notes;
+        var toNotes = down.Slot == HotkeySlot.Note;
         string? captureName = null;
         double? heldMs = null, audioMs = null, micOpenMs = null, decodeMs = null;
         double? pasteMs = null, feltMs = null, rtf = null, gapMs = null;
@@ -261,7 +261,7 @@ public sealed class DictationService : IDisposable
             Trace(outcome: "blocked");
             // The detail string tells the UI which lock applies. Any block other than LockedTrial
             // is reported as the week lock.
-            Report(AppState.Idle, block == DictationBlock.LockedTrial ? "locked-trial" : "locked-week", down.Slot);
+            Report(AppState.Idle, block == DictationBlock.TrialEnded ? "locked-trial" : "locked-week", down.Slot);
             return;
         }
 
@@ -371,7 +371,7 @@ public sealed class DictationService : IDisposable
                 // The same samples as the decode, spotted alongside it.
                 var copy = (float[])samples16.Clone();
                 spotting = Task.Run(() =>
-                { try { return sp.Run(copy, terms, 3.0f, allowPending: false); } catch { return null; } });
+                { try { return sp.Run(copy, terms, 3.0f, includeNearMisses: false); } catch { return null; } });
             }
         }
 
@@ -431,7 +431,7 @@ public sealed class DictationService : IDisposable
         if (!toNotes)
         {
             // A password box never receives dictated text, and its raw capture is deleted.
-            focus = FocusInspector.Inspect(deep: true, uiaBudgetMs: 450);
+            focus = FocusInspector.Inspect(useUia: true, uiaTimeoutMs: 450);
             if (focus.UiaIsPassword)
             {
                 if (captureName is { } leaked)
@@ -498,7 +498,7 @@ public sealed class DictationService : IDisposable
     private Delivery PasteDelivery(string text, InsertMethod method, FocusReport focus, out double? insertMs)
     {
         insertMs = null;
-        if (focus.Target == Target.Refused) return Delivery.Failed;
+        if (focus.Target == Target.NoEditable) return Delivery.Failed;
         // A target that likely blocks our injected input fails up front.
         if (focus.Pid != 0 && focus.InjectionLikelyBlocked) return Delivery.Failed;
         var inserted = inserter.Insert(text, method);

@@ -564,14 +564,14 @@ public partial class NotesWindow : Window
     private void InsertAtCursor(Card card)
     {
         Target target = FocusInspector.FocusedTarget(400);
-        if (target == Target.Nothing)
+        if (target == Target.NoEditable)
         {
             return;
         }
         InsertMethod method = InsertMethod();
         _ = Task.Run(() =>
         {
-            if (inserter.Insert(card.Text, method).Error == null && target == Target.Confirmed)
+            if (inserter.Insert(card.Text, method).Error == null && target == Target.Editable)
             {
                 Dispatcher.BeginInvoke(() => store.Remove(card.Id));
             }
@@ -579,7 +579,7 @@ public partial class NotesWindow : Window
     }
 
     private InsertMethod InsertMethod()
-        => settings.InsertMethod == "type" ? Fenvavik.Platform.InsertMethod.Type : Fenvavik.Platform.InsertMethod.Clipboard;
+        => settings.InsertMethod == "type" ? Fenvavik.Platform.InsertMethod.TypeOut : Fenvavik.Platform.InsertMethod.Paste;
 
     private void ShelfDragOver(object sender, DragEventArgs e)
     {

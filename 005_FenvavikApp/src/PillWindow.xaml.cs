@@ -99,7 +99,7 @@ public partial class PillWindow : Window
         // still tell a note from a dictation.
         if (e.State is AppState.Recording or AppState.Transcribing or AppState.Pasting)
         {
-            noteMode = e.Slot == HotkeySlot.CapturePassage;
+            noteMode = e.Slot == HotkeySlot.Note;
             RecDot.Fill = noteMode ? NoteAccent : TalkAccent;
         }
 

@@ -91,7 +91,7 @@ internal static class StylePreview
 
         // Only a trailing full stop counts; a closing question or exclamation mark is treated as
         // the speaker's own.
-        if (style.Punctuation == Punctuation.FullStop && text.EndsWith('.'))
+        if (style.Punctuation == Punctuation.Full && text.EndsWith('.'))
         {
             flagged[^1] = true;
         }

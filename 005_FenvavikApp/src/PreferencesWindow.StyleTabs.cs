@@ -23,10 +23,10 @@ internal static class StyleTabs
     /// <summary>The shelf a tab rides on; <see langword="null"/> means Everywhere else.</summary>
     internal static StyleCategory? Shelf(StyleTab tab) => tab switch
     {
-        StyleTab.Messages => StyleCategory.Messages,
+        StyleTab.Messages => StyleCategory.Social,
         StyleTab.Work => StyleCategory.Work,
         StyleTab.Code => StyleCategory.Code,
-        StyleTab.Notes => StyleCategory.Notes,
+        StyleTab.Notes => StyleCategory.Personal,
         StyleTab.Other => StyleCategory.Other,
         _ => null,
     };
@@ -37,10 +37,10 @@ internal static class StyleTabs
     /// </summary>
     internal static StyleTab For(StyleCategory category) => category switch
     {
-        StyleCategory.Messages => StyleTab.Messages,
+        StyleCategory.Social => StyleTab.Messages,
         StyleCategory.Work => StyleTab.Work,
         StyleCategory.Code => StyleTab.Code,
-        StyleCategory.Notes => StyleTab.Notes,
+        StyleCategory.Personal => StyleTab.Notes,
         _ => StyleTab.Other,
     };
 
@@ -157,7 +157,7 @@ internal sealed class StyleCardSpec
     internal static readonly StyleCardSpec Casual = new()
     {
         Id = "casual", Name = "Casual", Rule = "Capitals · no full stop",
-        Build = static () => new FormattingStyle { Punctuation = Punctuation.NoFullStop },
+        Build = static () => new FormattingStyle { Punctuation = Punctuation.Minimal },
     };
 
     internal static readonly StyleCardSpec VeryCasual = new()
@@ -166,7 +166,7 @@ internal sealed class StyleCardSpec
         Build = static () => new FormattingStyle
         {
             Capitalization = Capitalization.Lowercase,
-            Punctuation = Punctuation.NoFullStop,
+            Punctuation = Punctuation.Minimal,
         },
     };
 

@@ -276,7 +276,7 @@ public partial class StylesPage : System.Windows.Controls.UserControl, IRefresha
         Absent.Visibility = absent.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (absent.Count == 0) return;
 
-        var names = Pretty.List(absent.Select(p => p.DisplayName), max: 4);
+        var names = Pretty.List(absent.Select(p => p.DisplayName), most: 4);
         AbsentNote.Text = absent.Count == 1
             ? $"{names} isn’t on this PC, so its style shows a letter rather than an icon and won’t apply until it’s installed."
             : $"{names} aren’t on this PC, so their styles show a letter rather than an icon and won’t apply until they’re installed.";
