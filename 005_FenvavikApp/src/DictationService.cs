@@ -261,7 +261,7 @@ public sealed class DictationService : IDisposable
             Trace(outcome: "blocked");
             // The detail string tells the UI which lock applies. Any block other than LockedTrial
             // is reported as the week lock.
-            Report(AppState.Idle, block == DictationBlock.LockedTrial ? "locked-trial" : "locked-week", down.Slot);
+            Report(AppState.Idle, block == DictationBlock.TrialEnded ? "locked-trial" : "locked-week", down.Slot);
             return;
         }
 
@@ -371,7 +371,7 @@ public sealed class DictationService : IDisposable
                 // The same samples as the decode, spotted alongside it.
                 var copy = (float[])samples16.Clone();
                 spotting = Task.Run(() =>
-                { try { return sp.Run(copy, terms, 3.0f, allowPending: false); } catch { return null; } });
+                { try { return sp.Run(copy, terms, 3.0f, includeNearMisses: false); } catch { return null; } });
             }
         }
 
