@@ -259,7 +259,7 @@ public sealed class DictationService : IDisposable
             telemetry.NoteBlocked();
             Blocked?.Invoke(this, block);
             Trace(outcome: "blocked");
-            // The detail string tells the UI which lock applies. Any block other than LockedTrial
+            // The detail string tells the UI which lock applies. Any block other than TrialEnded
             // is reported as the week lock.
             Report(AppState.Idle, block == DictationBlock.TrialEnded ? "locked-trial" : "locked-week", down.Slot);
             return;
