@@ -18,16 +18,35 @@ public sealed class SupabaseAccountBackend : IAccountBackend
         public required Uri AccountUrl { get; init; }
 
         /// <summary>
-        /// Builds a fresh Config on every read; the sign-in and account URLs read their environment
-        /// variables at that moment.
+        /// Builds a fresh Config on every read; the API address and key and the sign-in and account
+        /// URLs read their environment variables at that moment.
         /// </summary>
         public static Config Production => new()
         {
-            BaseUrl = new Uri("https://your-project-ref.supabase.co"),
-            ApiKey = "YOUR_SUPABASE_PUBLISHABLE_KEY",
+            BaseUrl = DefaultBaseUrl(),
+            ApiKey = DefaultApiKey(),
             SignInUrl = DefaultSignInUrl(),
             AccountUrl = DefaultAccountUrl(),
         };
+
+        /// <summary>FENVAVIK_API_URL points the app at another backend, such as a local stand-in.</summary>
+        private static Uri DefaultBaseUrl()
+        {
+            var configured = Environment.GetEnvironmentVariable("FENVAVIK_API_URL");
+            if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
+            {
+                return u;
+            }
+
+            return new Uri("https://your-project-ref.supabase.co");
+        }
+
+        /// <summary>FENVAVIK_API_KEY is the key that backend checks.</summary>
+        private static string DefaultApiKey()
+        {
+            var configured = Environment.GetEnvironmentVariable("FENVAVIK_API_KEY");
+            return string.IsNullOrWhiteSpace(configured) ? "YOUR_SUPABASE_PUBLISHABLE_KEY" : configured;
+        }
 
         private static Uri DefaultSignInUrl()
         {
