@@ -23,23 +23,11 @@ public sealed class SupabaseAccountBackend : IAccountBackend
         /// </summary>
         public static Config Production => new()
         {
-            BaseUrl = DefaultBaseUrl(),
+            BaseUrl = UrlFromEnvironment("FENVAVIK_API_URL", "https://your-project-ref.supabase.co"),
             ApiKey = DefaultApiKey(),
-            SignInUrl = DefaultSignInUrl(),
-            AccountUrl = DefaultAccountUrl(),
+            SignInUrl = UrlFromEnvironment("FENVAVIK_SIGNIN_URL", "https://accounts.example/login?from=app"),
+            AccountUrl = UrlFromEnvironment("FENVAVIK_ACCOUNT_URL", "https://accounts.example/account"),
         };
-
-        /// <summary>FENVAVIK_API_URL points the app at another backend, such as a local stand-in.</summary>
-        private static Uri DefaultBaseUrl()
-        {
-            var configured = Environment.GetEnvironmentVariable("FENVAVIK_API_URL");
-            if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
-            {
-                return u;
-            }
-
-            return new Uri("https://your-project-ref.supabase.co");
-        }
 
         /// <summary>FENVAVIK_API_KEY is the key that backend checks.</summary>
         private static string DefaultApiKey()
@@ -48,9 +36,13 @@ public sealed class SupabaseAccountBackend : IAccountBackend
             return string.IsNullOrWhiteSpace(configured) ? "YOUR_SUPABASE_PUBLISHABLE_KEY" : configured;
         }
 
-        private static Uri DefaultSignInUrl()
+        /// <summary>
+        /// FENVAVIK_API_URL points the app at another backend, such as a local stand-in; the
+        /// sign-in and account pages can be moved the same way.
+        /// </summary>
+        private static Uri UrlFromEnvironment(string variable, string fallback)
         {
-            var configured = Environment.GetEnvironmentVariable("FENVAVIK_SIGNIN_URL");
+            var configured = Environment.GetEnvironmentVariable(variable);
             // The override is used only when it parses as an absolute URI; a relative or malformed
             // value falls back to the default.
             if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
@@ -58,18 +50,7 @@ public sealed class SupabaseAccountBackend : IAccountBackend
                 return u;
             }
 
-            return new Uri("https://accounts.example/login?from=app");
-        }
-
-        private static Uri DefaultAccountUrl()
-        {
-            var configured = Environment.GetEnvironmentVariable("FENVAVIK_ACCOUNT_URL");
-            if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
-            {
-                return u;
-            }
-
-            return new Uri("https://accounts.example/account");
+            return new Uri(fallback);
         }
     }
 
