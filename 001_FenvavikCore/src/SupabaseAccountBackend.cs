@@ -23,11 +23,23 @@ public sealed class SupabaseAccountBackend : IAccountBackend
         /// </summary>
         public static Config Production => new()
         {
-            BaseUrl = UrlFromEnvironment("FENVAVIK_API_URL", "https://your-project-ref.supabase.co"),
+            BaseUrl = DefaultBaseUrl(),
             ApiKey = DefaultApiKey(),
-            SignInUrl = UrlFromEnvironment("FENVAVIK_SIGNIN_URL", "https://accounts.example/login?from=app"),
-            AccountUrl = UrlFromEnvironment("FENVAVIK_ACCOUNT_URL", "https://accounts.example/account"),
+            SignInUrl = DefaultSignInUrl(),
+            AccountUrl = DefaultAccountUrl(),
         };
+
+        /// <summary>FENVAVIK_API_URL points the app at another backend, such as a local stand-in.</summary>
+        private static Uri DefaultBaseUrl()
+        {
+            var configured = Environment.GetEnvironmentVariable("FENVAVIK_API_URL");
+            if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
+            {
+                return u;
+            }
+
+            return new Uri("https://your-project-ref.supabase.co");
+        }
 
         /// <summary>FENVAVIK_API_KEY is the key that backend checks.</summary>
         private static string DefaultApiKey()
@@ -36,13 +48,9 @@ public sealed class SupabaseAccountBackend : IAccountBackend
             return string.IsNullOrWhiteSpace(configured) ? "YOUR_SUPABASE_PUBLISHABLE_KEY" : configured;
         }
 
-        /// <summary>
-        /// FENVAVIK_API_URL points the app at another backend, such as a local stand-in; the
-        /// sign-in and account pages can be moved the same way.
-        /// </summary>
-        private static Uri UrlFromEnvironment(string variable, string fallback)
+        private static Uri DefaultSignInUrl()
         {
-            var configured = Environment.GetEnvironmentVariable(variable);
+            var configured = Environment.GetEnvironmentVariable("FENVAVIK_SIGNIN_URL");
             // The override is used only when it parses as an absolute URI; a relative or malformed
             // value falls back to the default.
             if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
@@ -50,7 +58,18 @@ public sealed class SupabaseAccountBackend : IAccountBackend
                 return u;
             }
 
-            return new Uri(fallback);
+            return new Uri("https://accounts.example/login?from=app");
+        }
+
+        private static Uri DefaultAccountUrl()
+        {
+            var configured = Environment.GetEnvironmentVariable("FENVAVIK_ACCOUNT_URL");
+            if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured, UriKind.Absolute, out var u))
+            {
+                return u;
+            }
+
+            return new Uri("https://accounts.example/account");
         }
     }
 
