@@ -40,6 +40,45 @@ public class AccountTests
     }
 
     [Fact]
+    public async Task AnIdleRefreshBesideAnUploadSpendsEachRefreshTokenOnce()
+    {
+        using var data = new TempData();
+        await using var standIn = await StandIn.StartAsync();
+        standIn.Server.TokenSeconds = 60;
+        var account = new AccountManager(new SupabaseAccountBackend(standIn.Config), new MemorySecretStore());
+        await standIn.SignInAsync(account, Email);
+
+        var upload = account.ValidSessionAsync();
+        account.RefreshIfNeeded();
+        await upload;
+
+        await StandIn.Until(() => standIn.Server.Log.Count(l => l.EndsWith(" /auth/v1/token")) == 2);
+        Assert.DoesNotContain("401 POST /auth/v1/token", standIn.Server.Log);
+        Assert.True(account.IsSignedIn);
+    }
+
+    [Fact]
+    public async Task ASignInThatLandsAfterSignOutDoesNotUndoIt()
+    {
+        using var data = new TempData();
+        await using var standIn = await StandIn.StartAsync();
+        var store = new MemorySecretStore();
+        var account = new AccountManager(new SupabaseAccountBackend(standIn.Config), store);
+        await standIn.SignInAsync(account, Email);
+        var (arrived, release) = standIn.Hold("/functions/v1/handoff");
+
+        var again = standIn.SignInAsync(account, Email);
+        await arrived;
+        account.SignOut();
+        await again;
+        release.SetResult();
+
+        await StandIn.Until(() => store.Read("auth-verifier") == null);
+        Assert.False(account.IsSignedIn);
+        Assert.Null(store.Read("session"));
+    }
+
+    [Fact]
     public async Task SignOutClearsTheSessionEvenWhenTheServerIsUnreachable()
     {
         using var data = new TempData();
@@ -102,5 +141,32 @@ public class AccountTests
         sync.Refresh();
         await StandIn.Until(() => gate.IsPro);
         Assert.Null(gate.Block);
+    }
+
+    [Fact]
+    public async Task WordsReportedAcrossASignOutAreNotTakenFromTheFreshState()
+    {
+        using var data = new TempData();
+        await using var standIn = await StandIn.StartAsync();
+        var store = new MemorySecretStore();
+        var backend = new SupabaseAccountBackend(standIn.Config);
+        var account = new AccountManager(backend, store);
+        await standIn.SignInAsync(account, Email);
+        var sync = new UsageSyncService(backend, account, store);
+        account.Changed += sync.HandleAccountChange;
+        var (reporting, report) = standIn.Hold("/rest/v1/rpc/report_usage");
+        // The server ends the session only after the report is answered.
+        var (_, logout) = standIn.Hold("/auth/v1/logout");
+
+        sync.NoteWords(400);
+        await reporting;
+        account.SignOut();
+        var flushed = new TaskCompletionSource();
+        sync.Changed += () => flushed.TrySetResult();
+        report.SetResult();
+        await flushed.Task.WaitAsync(StandIn.Wait);
+        logout.SetResult();
+
+        Assert.Equal(0, sync.PendingWords);
     }
 }

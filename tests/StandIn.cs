@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using Fenvavik.Core;
 using Fenvavik.Stubs;
@@ -14,6 +15,7 @@ public sealed class StandIn : IAsyncDisposable
     public static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
     private readonly WebApplication app;
+    private readonly ConcurrentDictionary<string, (TaskCompletionSource Arrived, TaskCompletionSource Release)> held = new();
 
     public AccountServer Server { get; }
     public SupabaseAccountBackend.Config Config { get; }
@@ -30,14 +32,35 @@ public sealed class StandIn : IAsyncDisposable
     {
         var server = new AccountServer();
         var app = server.Build("--urls", "http://127.0.0.1:0");
+        StandIn? standIn = null;
+        app.Use(async (http, next) =>
+        {
+            if (standIn!.held.TryGetValue(http.Request.Path, out var hold))
+            {
+                hold.Arrived.TrySetResult();
+                await hold.Release.Task;
+            }
+            await next();
+        });
         await app.StartAsync();
-        return new StandIn(server, app);
+        return standIn = new StandIn(server, app);
+    }
+
+    /// <summary>
+    /// Keeps requests to <paramref name="path"/> waiting before the server answers them until the
+    /// release is set, so a test can act while one is in flight; Arrived tells when one is waiting.
+    /// </summary>
+    public (Task Arrived, TaskCompletionSource Release) Hold(string path)
+    {
+        var hold = held[path] = (new(TaskCreationOptions.RunContinuationsAsynchronously), new(TaskCreationOptions.RunContinuationsAsynchronously));
+        return (hold.Arrived.Task, hold.Release);
     }
 
     public Task StopAsync() => app.StopAsync();
 
     public async ValueTask DisposeAsync()
     {
+        foreach (var hold in held.Values) hold.Release.TrySetResult();
         await app.StopAsync();
         await app.DisposeAsync();
     }

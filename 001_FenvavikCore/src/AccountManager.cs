@@ -24,6 +24,11 @@ public sealed class AccountManager
 
     private UserSession session;
     /// <summary>
+    /// Counts sign-outs. A task notes it when it starts, and its session is not stored once a
+    /// sign-out has come in between.
+    /// </summary>
+    private volatile int signOuts;
+    /// <summary>
     /// Reads take the lock so the background refresh, sign-in and sign-out tasks swap the reference
     /// atomically.
     /// </summary>
@@ -58,15 +63,23 @@ public sealed class AccountManager
     {
         var s = Session;
         if (s == null || !s.NeedsRefresh) return;
-        // Fire and forget: the caller returns at once, and two calls close together can both start
-        // a refresh.
+        // Fire and forget: the caller returns at once. The refresh waits on the same gate as
+        // ValidSessionAsync and checks again, so a refresh token is spent once.
         _ = Task.Run(async () =>
         {
-            // An auth rejection signs the user out; any other failure keeps the old tokens for the
-            // next request to retry.
-            try { Persist(await backend.RefreshAsync(s, CancellationToken.None)); }
-            catch (BackendException e) when (e.IsAuthRejection) { Clear(); }
+            await refreshGate.WaitAsync();
+            // An auth rejection signs the user out, unless the session has changed meanwhile; any
+            // other failure keeps the old tokens for the next request to retry.
+            try
+            {
+                var seen = signOuts;
+                s = Session;
+                if (s == null || !s.NeedsRefresh) return;
+                Persist(await backend.RefreshAsync(s, CancellationToken.None), seen);
+            }
+            catch (BackendException e) when (e.IsAuthRejection && Session == s) { Clear(); }
             catch { /* offline, timeout — the next real request tells the truth */ }
+            finally { refreshGate.Release(); }
         });
     }
 
@@ -96,6 +109,7 @@ public sealed class AccountManager
         var verifierBytes = store.Read(VerifierKey);
         // A missing verifier is still passed on as null, and the backend decides the outcome.
         var verifier = verifierBytes != null ? Encoding.UTF8.GetString(verifierBytes) : null;
+        var seen = signOuts;
         _ = Task.Run(async () =>
         {
             try
@@ -104,7 +118,7 @@ public sealed class AccountManager
                 // Deleted only after a successful redeem, so a failed attempt can be retried with
                 // the same verifier.
                 store.Delete(VerifierKey);
-                Persist(fresh);
+                Persist(fresh, seen);
             }
             catch (Exception e)
             {
@@ -137,30 +151,39 @@ public sealed class AccountManager
         await refreshGate.WaitAsync(ct);
         try
         {
+            var seen = signOuts;
             current = Session ?? throw BackendException.NotSignedIn(); // signed out while waiting for the lock
             if (!current.NeedsRefresh) return current;
             var refreshed = await backend.RefreshAsync(current, ct);
-            Persist(refreshed);
+            Persist(refreshed, seen);
             return refreshed;
         }
         finally { refreshGate.Release(); }
     }
 
-    private void Persist(UserSession fresh)
+    private void Persist(UserSession fresh, int seenSignOuts)
     {
         // Memory is updated before the store write, so a failed write still leaves this run signed
-        // in.
-        lock (gate) session = fresh;
-        try { store.Write(SessionKey, JsonSerializer.SerializeToUtf8Bytes(fresh)); }
-        catch (NotSupportedException) { /* UserSession is a plain tree of strings and one DateTimeOffset */ }
+        // in. Both happen under the lock, so a sign-out that came in since the task began wins.
+        lock (gate)
+        {
+            if (signOuts != seenSignOuts) return;
+            session = fresh;
+            try { store.Write(SessionKey, JsonSerializer.SerializeToUtf8Bytes(fresh)); }
+            catch (NotSupportedException) { /* UserSession is a plain tree of strings and one DateTimeOffset */ }
+        }
         // Raised outside the lock, so handlers can read Session without deadlocking.
         Changed?.Invoke();
     }
 
     private void Clear()
     {
-        lock (gate) session = null;
-        store.Delete(SessionKey);
+        lock (gate)
+        {
+            session = null;
+            signOuts++;
+            store.Delete(SessionKey);
+        }
         Changed?.Invoke();
     }
 

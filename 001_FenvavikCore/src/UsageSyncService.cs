@@ -185,9 +185,11 @@ public sealed class UsageSyncService
                 while (true)
                 {
                     int delta;
+                    SyncState reported;
                     lock (gate)
                     {
                         if (state.PendingWords <= 0) break;
+                        reported = state;
                         // At most 5000 per report: 7200 pending are sent as 5000, then 2200.
                         delta = Math.Min(state.PendingWords, MaxDelta);
                     }
@@ -196,6 +198,9 @@ public sealed class UsageSyncService
                     var week = await backend.ReportUsageAsync(delta, session);
                     lock (gate)
                     {
+                        // A sign-out during the call replaced the state, and the fresh one owes
+                        // nothing for this report.
+                        if (state != reported) break;
                         // Subtracted only after the server accepts the report. Subtracting the
                         // delta, not zeroing, keeps words noted during the call.
                         state.PendingWords -= delta;
@@ -223,7 +228,7 @@ public sealed class UsageSyncService
     private void Save()
     {
         byte[] data;
-        lock (gate) { data = JsonSerializer.SerializeToUtf8Bytes(state); }
-        store.Write(StateKey, data);
+        // Written under the lock, so an older snapshot can never land after a newer one.
+        lock (gate) { data = JsonSerializer.SerializeToUtf8Bytes(state); store.Write(StateKey, data); }
     }
 }
