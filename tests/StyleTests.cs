@@ -73,5 +73,6 @@ public class StyleTests
 
         File.WriteAllText(Storage.PathTo("styles.json"), "{ not json");
         Assert.Equal(StarterProfiles.Build().Count, PersonalizationStore.Load().Snapshot().Count);
+        Assert.Equal("{ not json", File.ReadAllText(Storage.PathTo("styles.json.bak")));
     }
 }

@@ -77,5 +77,9 @@ public class VocabularyTests
 
         File.WriteAllText(Storage.PathTo("dictionary.json"), "null");
         Assert.True(VocabularyStore.Load() is { IsEnabled: true } empty && empty.Words().Count == 0);
+
+        File.WriteAllText(Storage.PathTo("dictionary.json"), "{ not json");
+        VocabularyStore.Load().AddWord(MemAlign);
+        Assert.Equal("{ not json", File.ReadAllText(Storage.PathTo("dictionary.json.bak")));
     }
 }

@@ -23,6 +23,11 @@ public sealed class PersonalizationStore
     /// the next launch.
     /// </summary>
     private bool seededStarters;
+    /// <summary>
+    /// Set when the file was there but could not be read: the first write copies it aside to
+    /// styles.json.bak before replacing it, so the user's styles in it are never lost.
+    /// </summary>
+    private bool keepUnreadFile;
 
     private static readonly JsonSerializerOptions Options = new()
     {
@@ -48,6 +53,7 @@ public sealed class PersonalizationStore
     /// </param>
     public static PersonalizationStore Load(Func<string, bool>? isOnThisPc = null)
     {
+        bool unread = false;
         try
         {
             if (File.Exists(FilePath))
@@ -68,12 +74,13 @@ public sealed class PersonalizationStore
         }
         catch
         {
-            // A damaged file never cost the user their last dictation; they lose their styles.
+            // A damaged file never cost the user their last dictation; their styles are kept aside.
+            unread = true;
         }
 
         // Reached on a missing file, a null document or any read or parse failure; the damaged
-        // file is overwritten by the Persist inside seeding.
-        PersonalizationStore created = new(new List<FormattingProfile>(), seededStarters: false);
+        // file is copied aside, then overwritten, by the Persist inside seeding.
+        PersonalizationStore created = new(new List<FormattingProfile>(), seededStarters: false) { keepUnreadFile = unread };
         created.SeedStarters(isOnThisPc);
         return created;
     }
@@ -294,6 +301,8 @@ public sealed class PersonalizationStore
                 SeededStarters = seededStarters,
                 Profiles = profiles
             };
+            // A failed copy skips the write, so the unread file stays until a later change copies it.
+            if (keepUnreadFile) { File.Copy(FilePath, FilePath + ".bak", overwrite: true); keepUnreadFile = false; }
             // A failed write leaves memory and disk apart until the next successful change.
             File.WriteAllText(FilePath, JsonSerializer.Serialize(document, Options));
         }

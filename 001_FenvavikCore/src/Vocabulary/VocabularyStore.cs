@@ -137,6 +137,11 @@ public sealed class VocabularyStore
     private readonly List<CustomWord> words;
     private readonly List<TextShortcut> shortcuts;
     private bool isEnabled;
+    /// <summary>
+    /// Set when the file was there but could not be read: the first save copies it aside to
+    /// dictionary.json.bak before replacing it, so the words and shortcuts in it are never lost.
+    /// </summary>
+    private bool keepUnreadFile;
 
     /// <summary>
     /// The lists are taken as they are, not copied; only Load calls this, and it passes lists it
@@ -151,6 +156,7 @@ public sealed class VocabularyStore
 
     public static VocabularyStore Load()
     {
+        bool unread = false;
         try
         {
             if (File.Exists(FilePath))
@@ -167,10 +173,10 @@ public sealed class VocabularyStore
                 }
             }
         }
-        catch { /* fall through to empty */ }
-        // A store that has fallen back to empty writes its empty lists over the file at the first
-        // change.
-        return new VocabularyStore(new List<CustomWord>(), new List<TextShortcut>(), isEnabled: true);
+        catch { unread = true; /* fall through to empty */ }
+        // A store that has fallen back to empty writes its lists over the file at the first
+        // change, once an unreadable file has been copied aside.
+        return new VocabularyStore(new List<CustomWord>(), new List<TextShortcut>(), isEnabled: true) { keepUnreadFile = unread };
     }
 
     /// <summary>
@@ -240,6 +246,8 @@ public sealed class VocabularyStore
             // The live lists are serialised while the lock is still held, so they cannot change
             // part-way through the write.
             var doc = new Document { IsEnabled = isEnabled, Words = words, Shortcuts = shortcuts };
+            // A failed copy skips the write, so the unread file stays until a later change copies it.
+            if (keepUnreadFile) { File.Copy(FilePath, FilePath + ".bak", overwrite: true); keepUnreadFile = false; }
             File.WriteAllText(FilePath, JsonSerializer.Serialize(doc, Options));
         }
         catch { /* memory still holds the change */ }
