@@ -86,11 +86,10 @@ internal static class SpokenEmail
 
     /// <summary>
     /// Handles both "dot" and a literal dot with loose blanks, so "example . com" and "example dot
-    /// com" both become "example.com".
+    /// com" both become "example.com". A spoken "dot" needs a blank before it, as in DomainSep, so a
+    /// label ending in the letters "dot" keeps them.
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex SpokenDomainSep = new(
-        $@"[ \t]*(?:(?i:dot)[ \t]+|\.[ \t]*)", Opts
-    );
+    static readonly System.Text.RegularExpressions.Regex SpokenDomainSep = new(DomainSep, Opts);
 
     /// <summary>
     /// Returns <paramref name="text"/> with any spoken email address expanded; everything else
