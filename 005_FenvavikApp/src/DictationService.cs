@@ -376,7 +376,10 @@ public sealed class DictationService : IDisposable
         }
 
         if (lastDecodeEndedAt != 0) gapMs = Environment.TickCount64 - lastDecodeEndedAt;
-        var transcription = transcriber!.Transcribe(samples16);
+        Transcription transcription;
+        // A failed decode settles like any other early exit, so the worker lives on to the next press.
+        try { transcription = transcriber!.Transcribe(samples16); }
+        catch (Exception) { Trace(outcome: "decode-failed"); Report(AppState.Idle, detail: "empty", slot: down.Slot); return; }
         decodeMs = transcription.DecodeMs;
         lastDecodeEndedAt = Environment.TickCount64;
         // Real-time factor. For example, 1500 ms of decode over 3000 ms of audio gives 0.5.

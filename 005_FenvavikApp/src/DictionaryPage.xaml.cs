@@ -178,6 +178,9 @@ public partial class DictionaryPage : UserControl, IRefreshable
 
         // Search only means anything once there's something to search; the empty state is teaching.
         SearchRow.Visibility = haveAny ? Visibility.Visible : Visibility.Collapsed;
+        // Re-validating here, as ShowSnippets does, means a refresh after the store changes updates
+        // the duplicate warning and Add state for whatever is still in the form.
+        SyncWordForm();
     }
 
     private void SearchChanged(object sender, TextChangedEventArgs e)

@@ -74,14 +74,14 @@ public partial class NotesPage : UserControl, IRefreshable
         bool sameOrder = fresh.Count == all.Count;
         // Compares ids position by position. Same count and same ids in the same order means only
         // text changed; the cards bind Text OneTime, so such an edit does not redraw until the
-        // next Refresh or rebuild.
+        // next Refresh or rebuild, which then read the fresh list.
         for (int i = 0; sameOrder && i < fresh.Count; i++) sameOrder = fresh[i].Id == all[i].Id;
+        all = fresh;
         // The shelf buttons are refreshed even when the list is not rebuilt, because a shelf mode
         // change also raises Changed.
         ShowShelf();
         if (sameOrder) return;
 
-        all = fresh;
         ShowSubtitle();
         Filter();
     }

@@ -136,6 +136,8 @@ public partial class NotesWindow : Window
         store.SetShelfVisible(true);
         if (!IsVisible)
         {
+            // The constructor's Sync can get here before the native window exists; Place needs it.
+            new WindowInteropHelper(this).EnsureHandle();
             Place();
             Show();
         }

@@ -45,9 +45,8 @@ internal static class StylePreview
         }
         catch
         {
-            // A failed clean shows the raw sentence, which is then highlighted as if it were
-            // formatted.
-            cleaned = source; // Unflagged beats wrong.
+            // A failed clean shows the raw sentence unflagged and uncached. Unflagged beats wrong.
+            return [new StyleRun(source, false)];
         }
 
         var runs = Highlight(cleaned, shaped);

@@ -182,6 +182,9 @@ internal static class SmoothScroll
     /// <summary>Stops the glide in place and forgets it — for programmatic jumps that would otherwise fight it.</summary>
     public static void Release(ScrollViewer scroller)
     {
+        // The base value is set to where the page sits first, so removing the animation does not
+        // fall back to 0 and scroll to the top.
+        scroller.SetValue(OffsetProperty, scroller.VerticalOffset);
         scroller.BeginAnimation(OffsetProperty, null);
         scroller.SetValue(GlidingProperty, false);
         // Bumping the identity ensures the Completed handler of a glide still in flight does not

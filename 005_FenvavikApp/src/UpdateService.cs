@@ -44,7 +44,7 @@ public sealed class UpdateService
         if (!mgr.IsInstalled) return;
         // An update staged by a previous run is already on disk → surface it as Ready.
         var staged = mgr.UpdatePendingRestart;
-        // Published before the first check, which may then replace Ready with Available or Idle.
+        // Published before the first check, which keeps Ready unless the feed has a newer release.
         if (staged is not null) Publish(new(UpdateStage.Ready, staged.Version.ToString()));
         timer.Start();
         _ = CheckQuietlyAsync();
@@ -87,15 +87,15 @@ public sealed class UpdateService
     public async Task DownloadAsync()
     {
         if (!mgr.IsInstalled || busy) return;
+        // Set before the quiet check, so a second request while it runs returns at once; an absent
+        // update clears it again, and the finally block clears it even when the download throws.
+        busy = true;
         // With nothing found yet, a quiet check runs first; if it still finds nothing, the
         // download ends without publishing anything.
         if (pending is null) await CheckQuietlyAsync();
         var info = pending;
-        if (info is null) return;
+        if (info is null) { busy = false; return; }
 
-        // Set only after the early returns, so an absent update never leaves the flag stuck; the
-        // finally block clears it even when the download throws.
-        busy = true;
         var version = info.TargetFullRelease.Version.ToString();
         Publish(new(UpdateStage.Downloading, version, 0));
         try
@@ -153,9 +153,12 @@ public sealed class UpdateService
     private void Note(UpdateInfo? info)
     {
         // Replaces any earlier find, so a later check that finds nothing clears the pending
-        // update.
+        // update. A staged update stays Ready, with its restart, unless the feed has a newer one.
         pending = info;
-        Publish(info is null ? new(UpdateStage.Idle) : new(UpdateStage.Available, info.TargetFullRelease.Version.ToString()));
+        if (mgr.UpdatePendingRestart is { } staged && (info is null || info.TargetFullRelease.Version <= staged.Version))
+            Publish(new(UpdateStage.Ready, staged.Version.ToString()));
+        else
+            Publish(info is null ? new(UpdateStage.Idle) : new(UpdateStage.Available, info.TargetFullRelease.Version.ToString()));
     }
 
     private void Publish(UpdateState next)

@@ -64,6 +64,8 @@ public partial class WelcomeWindow : Window
     /// </summary>
     private double shown;               // what's on the bar: eased toward the reading
     private bool metering;
+    /// <summary>Whether the monitor opened, so each frame reports the real state of the device.</summary>
+    private bool micOpen;
     private bool heardVoice;
     private DateTime meterOpenedAt;
 
@@ -108,13 +110,19 @@ public partial class WelcomeWindow : Window
 
         // The speech model readies about a second in, usually before this page is open — say so
         // when it lands, so the practice step isn't mysteriously dead.
-        service.Ready += (_, _) => Dispatcher.BeginInvoke(ShowKeyStatus);
+        EventHandler ready = (_, _) => Dispatcher.BeginInvoke(ShowKeyStatus);
+        service.Ready += ready;
 
         // A note finishing somewhere — here, the tray, or our own capture button.
-        service.NoteCaptured += (_, _) => Dispatcher.BeginInvoke(NoteLanded);
+        EventHandler<Note> noted = (_, _) => Dispatcher.BeginInvoke(NoteLanded);
+        service.NoteCaptured += noted;
 
         // The capture loop publishes the level; the renderer picks it up on the next frame.
-        service.LevelChanged += level => published = level;
+        Action<float> level = value => published = value;
+        service.LevelChanged += level;
+
+        // The service outlives this window, so its handlers go with the window.
+        Closed += (_, _) => { service.Ready -= ready; service.NoteCaptured -= noted; service.LevelChanged -= level; };
 
         // A practice step that lost focus can't hear its own key — cancel rather than leaving
         // the recorder silently waiting.
@@ -255,7 +263,7 @@ public partial class WelcomeWindow : Window
         heardVoice = false;
         meterOpenedAt = DateTime.UtcNow;
 
-        var open = service.StartMonitoring(settings.MicrophoneId);
+        var open = micOpen = service.StartMonitoring(settings.MicrophoneId);
 
         // StartMetering runs again on every microphone change. This flag keeps OnRendering
         // attached to the static Rendering event exactly once, so it never fires twice per frame.
@@ -295,7 +303,7 @@ public partial class WelcomeWindow : Window
         SizeLevelFill();
         // Each frame refreshes the status so it moves to "heard" or the silence warning without a
         // timer.
-        ShowMicStatus(true);
+        ShowMicStatus(micOpen);
     }
 
     private void SizeLevelFill()
