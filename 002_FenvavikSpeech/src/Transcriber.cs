@@ -74,7 +74,9 @@ public sealed class Transcriber : IDisposable
             denoiserConfig.Model.Gtcrn.Model = gtcrnPath;
             denoiserConfig.Model.NumThreads = threads;
             denoiserConfig.Model.Debug = 0;
-            denoiser = new SherpaOnnx.OfflineSpeechDenoiser(denoiserConfig);
+            // A denoiser that fails to load takes the recognizer made above down with it.
+            try { denoiser = new SherpaOnnx.OfflineSpeechDenoiser(denoiserConfig); }
+            catch { recognizer.Dispose(); throw; }
         }
 
         clock.Stop();

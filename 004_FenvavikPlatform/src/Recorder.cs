@@ -435,9 +435,8 @@ public sealed class Recorder : IDisposable
 
     public static void DumpWav(string path, float[] samples)
     {
-        // Creates the parent folder if needed; a bare file name with no directory part is not
-        // handled here.
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        // Creates the parent folder if needed; a bare file name lands in the current folder.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // Written as 16-bit PCM at 16 kHz mono, so the samples are assumed to already be at that
         // rate.
         using var writer = new WaveFileWriter(path, new WaveFormat(SampleRate, 16, 1));
