@@ -19,8 +19,8 @@ public static class TokenSpans
         {
             return null;
         }
-        var begin = -1;
-        var end_ = -1;
+        var first = -1;
+        var last = -1;
         for (var token = 0; token < tokens.Length; token++)
         {
             // Each token's audio runs from its start to the next one's; one with no successor gets a
@@ -31,32 +31,32 @@ public static class TokenSpans
             var middle = (tokens[token].Start + until) / 2;
             if (middle >= start - slack && middle <= end + slack)
             {
-                if (begin < 0)
+                if (first < 0)
                 {
-                    begin = token;
+                    first = token;
                 }
-                end_ = token;
+                last = token;
             }
         }
-        if (begin < 0)
+        if (first < 0)
         {
             return null;
         }
         // Walk back to the token that opens the word; token 0 is accepted as a start even without
         // a marker.
-        while (begin > 0 && !StartsWord(tokens[begin].Token))
+        while (first > 0 && !StartsWord(tokens[first].Token))
         {
-            begin--;
+            first--;
         }
         // Extend forward until the next token opens a new word, so the last word is never cut
         // mid-piece.
-        while (end_ + 1 < tokens.Length && !StartsWord(tokens[end_ + 1].Token))
+        while (last + 1 < tokens.Length && !StartsWord(tokens[last + 1].Token))
         {
-            end_++;
+            last++;
         }
         // Markers become spaces and the outer ones are trimmed; a span of only markers yields null
         // below.
-        var text = string.Concat(tokens[begin..(end_ + 1)].Select(t => t.Token)).Replace('▁', ' ').Trim();
+        var text = string.Concat(tokens[first..(last + 1)].Select(t => t.Token)).Replace('▁', ' ').Trim();
         return text.Length == 0 ? null : text;
     }
 
