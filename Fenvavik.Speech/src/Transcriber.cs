@@ -51,7 +51,7 @@ public sealed class Transcriber : IDisposable
     public static Transcriber Load(string modelDir, int threads)
     {
         var config = new SherpaOnnx.OfflineRecognizerConfig();
-        config.FeatConfig.SampleRate = 16000;
+        config.FeatConfig.SampleRate = Audio.SampleRate;
         config.FeatConfig.FeatureDim = 80;
         config.ModelConfig.Tokens = Path.Combine(modelDir, "tokens.txt");
         config.ModelConfig.Transducer.Encoder = Path.Combine(modelDir, "encoder.int8.onnx");
@@ -125,7 +125,7 @@ public sealed class Transcriber : IDisposable
     private (string Text, TokenTiming[] Tokens) Decode(float[] samples)
     {
         using var stream = recognizer.CreateStream();
-        stream.AcceptWaveform(16000, samples);
+        stream.AcceptWaveform(Audio.SampleRate, samples);
         recognizer.Decode(stream);
         var result = stream.Result;
         var text = result.Text.Trim();
@@ -154,7 +154,7 @@ public sealed class Transcriber : IDisposable
             return samples;
         }
         // The denoiser is told the same 16 kHz rate the recognizer is fed.
-        return denoiser.Run(samples, 16000).Samples;
+        return denoiser.Run(samples, Audio.SampleRate).Samples;
     }
 
     /// <summary>
@@ -199,13 +199,11 @@ public sealed class Transcriber : IDisposable
         {
             // The lowered gain never goes under 1, so this step can only reduce the boost, not
             // attenuate.
-            gain = Math.Max(1f, (float)(PeakCeiling / peak));
+            gain = Math.Max(1f, PeakCeiling / peak);
         }
         for (var i = 0; i < samples.Length; i++)
         {
-            // The upper clamp bound is PeakCeiling while the lower is a literal -0.95; they match
-            // only while PeakCeiling stays 0.95.
-            samples[i] = Math.Clamp(samples[i] * gain, -0.95f, PeakCeiling);
+            samples[i] = Math.Clamp(samples[i] * gain, -PeakCeiling, PeakCeiling);
         }
     }
 
