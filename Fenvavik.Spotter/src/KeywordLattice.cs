@@ -36,7 +36,7 @@ sealed class KeywordLattice
 
         var coverable = new bool[text.Length + 1];
         coverable[text.Length] = true;
-        var matches = new List<(int S, int E, string P, int T)>();
+        var matches = new List<(int Start, int End, string Piece, int Token)>();
         // Scanning right to left means coverable[i] marks a position from which some token
         // sequence reaches the end.
         for (int i = text.Length - 1; i >= 0; i--)
@@ -54,8 +54,8 @@ sealed class KeywordLattice
         reachable[0] = true;
         // Sorting by start makes every reachable position settled before its outgoing matches are
         // read.
-        foreach (var m in matches.OrderBy(m => m.S))
-            if (reachable[m.S]) reachable[m.E] = true;
+        foreach (var m in matches.OrderBy(m => m.Start))
+            if (reachable[m.Start]) reachable[m.End] = true;
 
         var node = new int[text.Length + 1];
         Array.Fill(node, -1);
@@ -70,11 +70,11 @@ sealed class KeywordLattice
         if (node[text.Length] < 0) return;
         final.Add(node[text.Length]);
 
-        foreach (var (s, e, p, t) in matches)
+        foreach (var (start, end, piece, token) in matches)
         {
-            if (node[s] < 0 || node[e] < 0) continue;
-            outEdges[node[s]].Add(edges.Count);
-            edges.Add(new Edge(node[s], node[e], t, p));
+            if (node[start] < 0 || node[end] < 0) continue;
+            outEdges[node[start]].Add(edges.Count);
+            edges.Add(new Edge(node[start], node[end], token, piece));
         }
     }
 
@@ -133,30 +133,30 @@ sealed class KeywordLattice
             }
 
             // Advance every hypothesis by one frame: blank or consume.
-            for (int sNode = 0; sNode < n; sNode++)
+            for (int state = 0; state < n; state++)
             {
-                var h = cur[sNode];
+                var h = cur[state];
                 if (h is null) continue;
                 // State index is edge * 2 plus one if the last frame was blank, e.g. state 7 is
                 // edge 3 after a blank.
-                int node = sNode >> 1;
-                bool accepted = (sNode & 1) == 0;
-                var e = edges[node];
+                int edge = state >> 1;
+                bool emitted = (state & 1) == 0;
+                var e = edges[edge];
                 int tok = e.Token;
                 // Staying on the same token is allowed only when the last frame emitted it; after
                 // a blank a new emission would mean a repeat, which needs a fresh edge.
-                if (accepted) Offer(node << 1, h with { Score = h.Score + lp[t, tok], Key = h.Key + lp[t, tok] });
-                Offer(node << 1 | 1, h with { Score = h.Score + lp[t, blank], Key = h.Key + lp[t, blank] });
+                if (emitted) Offer(edge << 1, h with { Score = h.Score + lp[t, tok], Key = h.Key + lp[t, tok] });
+                Offer(edge << 1 | 1, h with { Score = h.Score + lp[t, blank], Key = h.Key + lp[t, blank] });
 
                 // The edge's target node decides what may come next, so paths from different
                 // variants never mix past a shared node.
-                foreach (int ei in outEdges[edges[node].Target])
+                foreach (int ei in outEdges[edges[edge].Target])
                 {
                     var e2 = edges[ei];
                     int tok2 = e2.Token;
                     // After a blank, the same token may follow, because the blank separates the
                     // two emissions.
-                    if (accepted && tok2 == tok) continue;   // a repeated token needs a blank in between
+                    if (emitted && tok2 == tok) continue;   // a repeated token needs a blank in between
                     float emit = lp[t, tok2];
                     Offer(ei << 1, new Hyp(
                         h.Score + emit, h.Key + emit + boost, h.Start, h.TokenCount + 1,
@@ -199,8 +199,8 @@ sealed class KeywordLattice
             if (h.Margin < 0f) break;               // nothing below the non-keyword baseline
             // Any frame overlap counts, including a shared single frame, so touching hits also
             // collide.
-            bool contained = keep.Any(k => h.Start <= k.End && k.Start <= h.End);
-            if (!contained) keep.Add(h);
+            bool overlaps = keep.Any(k => h.Start <= k.End && k.Start <= h.End);
+            if (!overlaps) keep.Add(h);
         }
         // With no hit above the baseline, the single best-margin candidate is returned only on
         // request, and it may be negative.
