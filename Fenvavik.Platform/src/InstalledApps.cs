@@ -69,7 +69,7 @@ public static class InstalledApps
             // 64-bit images, so one offset serves both. Skip the 4-byte signature and the 20-byte
             // file header first: header + 92.
             stream.Seek(header + 4 + 20 + 68, SeekOrigin.Begin);           // FileHeader (20) then Subsystem in the optional header
-            return image.ReadUInt16() == 2;                                       // IMAGE_SUBSYSTEM_WINDOWS_GUI
+            return image.ReadUInt16() == ImageSubsystemWindowsGui;
         }
         catch { return true; }                                             // cannot be read is left to the old behaviour, not reported
     }
@@ -201,12 +201,12 @@ public static class InstalledApps
 
         if (shortcut is not null)
         {
-            string and = shortcut.ToLowerInvariant();
+            string link = shortcut.ToLowerInvariant();
             foreach (string folder in NoiseFolders)
             {
                 // Shortcut folder names are matched only for Start menu candidates; the other
                 // sources pass null.
-                if (and.Contains(folder, StringComparison.Ordinal)) return false;
+                if (link.Contains(folder, StringComparison.Ordinal)) return false;
             }
         }
         return true;
