@@ -20,7 +20,7 @@ public sealed class Recorder : IDisposable
     /// Sized for about 30 seconds at 16 kHz so a typical take grows the list without reallocating;
     /// a device running faster fills it sooner.
     /// </summary>
-    private readonly List<float> samples = new(16000 * 30);
+    private readonly List<float> samples = new(SampleRate * 30);
 
     private IWaveIn? capture;
     private WaveFormat? captureFormat;
