@@ -126,7 +126,7 @@ public sealed class PushToTalkHook : IDisposable
 
         // Our own SendInput comes back through here; passing it is what stops a
         // paste from fighting the operator's hand.
-        if (info.dwExtraInfo == (nuint)InjectionSignature.ToInt64())
+        if (info.dwExtraInfo == (nuint)InjectionSignature)
             return Pass();
 
         var down = (uint)wParam is WM_KEYDOWN or WM_SYSKEYDOWN;
