@@ -157,9 +157,7 @@ public static class FocusInspector
     /// </summary>
     public static ForegroundApp Foreground()
     {
-        var hwnd = Native.GetForegroundWindow();
-
-        return AppOf(hwnd);
+        return AppOf(Native.GetForegroundWindow());
     }
 
     /// <summary>
