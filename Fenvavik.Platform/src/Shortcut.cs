@@ -263,13 +263,13 @@ public readonly record struct Shortcut
         };
 
         // Letters: lower-case spec, upper-case label.
-        for (uint vk = (uint)'A'; vk <= (uint)'Z'; vk++)
+        for (uint vk = 'A'; vk <= 'Z'; vk++)
         {
             // Letter and digit VKs equal the ASCII codes of their upper-case characters. Adding 32
             // gives the lower-case spec, so 0x41 becomes ("a", "A").
             map[vk] = (((char)(vk + ('a' - 'A'))).ToString(), ((char)vk).ToString());
         }
-        for (uint vk = (uint)'0'; vk <= (uint)'9'; vk++)
+        for (uint vk = '0'; vk <= '9'; vk++)
             map[vk] = (((char)vk).ToString(), ((char)vk).ToString());
 
         // F1..F24: 0x70 + 0..23 in evenly-stepped Win32 constants.
