@@ -48,33 +48,31 @@ public static class AudioLevels
         // One square per sample, then means of the windows below.
         double totalSquare = 0;
         foreach (var s in samples) totalSquare += (double)s * s;
-        // Named frameRms, but this is the rms of the whole recording and feeds LevelDb in every
-        // report.
-        double frameRms = Math.Sqrt(totalSquare / samples.Length);
+        double recordingRms = Math.Sqrt(totalSquare / samples.Length);
 
         // 1600 samples per frame; this assumes 16 kHz input and does not inspect the real sample
         // rate.
-        int frameSize = 16000 * FrameMs / 1000;
-        var frameRms2 = new System.Collections.Generic.List<double>(samples.Length / frameSize + 1);
+        int frameSize = Audio.SampleRate * FrameMs / 1000;
+        var frameRms = new System.Collections.Generic.List<double>(samples.Length / frameSize + 1);
         // A trailing partial frame is dropped, so 3900 samples give two frames and 700 samples are
         // ignored here.
         for (int start = 0; start + frameSize <= samples.Length; start += frameSize)
         {
             double sq = 0;
             for (int i = start; i < start + frameSize; i++) sq += (double)samples[i] * samples[i];
-            frameRms2.Add(Math.Sqrt(sq / frameSize));
+            frameRms.Add(Math.Sqrt(sq / frameSize));
         }
 
         // Fewer than 1600 samples produce no whole frame.
-        if (frameRms2.Count == 0)
+        if (frameRms.Count == 0)
         {
             // Under a hundred milliseconds of sound can't be windowed, so the
             // whole recording's level stands in for every figure.
-            return new LevelReport(Db(frameRms), Db(frameRms), Db(frameRms),
-                                   (float)frameRms, HasSpeech: frameRms >= SilenceFloor);
+            return new LevelReport(Db(recordingRms), Db(recordingRms), Db(recordingRms),
+                                   (float)recordingRms, HasSpeech: recordingRms >= SilenceFloor);
         }
 
-        var quiet = new System.Collections.Generic.List<double>(frameRms2);
+        var quiet = new System.Collections.Generic.List<double>(frameRms);
         quiet.Sort();
         // Quietest quarter, with at least one frame: 7 frames use the quietest 1, and 40 frames
         // use the quietest 10.
@@ -84,7 +82,7 @@ public static class AudioLevels
         double threshold = noiseRms * Math.Pow(10, SpeechOverNoiseDb / 20);
         double speechTotal = 0;
         int speechCount = 0;
-        foreach (var r in frameRms2)
+        foreach (var r in frameRms)
         {
             // Sums squares so speechRms is a true rms over the speech frames, not a mean of frame
             // levels.
@@ -95,12 +93,12 @@ public static class AudioLevels
         {
             // Without a loud frame, speech falls back to the overall level and SNR then reads
             // LevelDb minus NoiseDb.
-            return new LevelReport(Db(frameRms), Db(noiseRms), Db(frameRms),
-                                   (float)frameRms, HasSpeech: frameRms >= SilenceFloor);
+            return new LevelReport(Db(recordingRms), Db(noiseRms), Db(recordingRms),
+                                   (float)recordingRms, HasSpeech: recordingRms >= SilenceFloor);
         }
 
         double speechRms = Math.Sqrt(speechTotal / speechCount);
-        return new LevelReport(Db(frameRms), Db(noiseRms), Db(speechRms),
+        return new LevelReport(Db(recordingRms), Db(noiseRms), Db(speechRms),
                                (float)speechRms, HasSpeech: speechRms >= SilenceFloor);
     }
 
