@@ -180,10 +180,9 @@ static class InverseTextNormalizer
     /// <summary>Does <paramref name="s"/> contain anything other than whitespace?</summary>
     static bool HasNonWhitespace(string s)
     {
-        string t = s;
-        for (int i = 0; i < t.Length; i++)
+        for (int i = 0; i < s.Length; i++)
         {
-            if (!char.IsWhiteSpace(t[i]))
+            if (!char.IsWhiteSpace(s[i]))
             {
                 return true;
             }
