@@ -6,7 +6,7 @@ using Fenvavik.Platform;
 namespace Fenvavik.App;
 
 /// <summary>
-/// What can be dictated into, gathered once and then ordered for a query (#52).
+/// What can be dictated into, gathered once and then ordered for a query.
 ///
 /// History comes first because it is what you dictate into all day. Then the programs that are
 /// open right now, then everything installed. What you already use outranks what you might.

@@ -10,7 +10,7 @@ namespace Fenvavik.App;
 
 /// <summary>
 /// Picks the program a context targets — a field that opens a searchable list of the programs
-/// dictated into, open now and installed (#52).
+/// dictated into, open now and installed.
 ///
 /// It resolves to the executable rather than a path, because a path goes stale when the program is
 /// reinstalled and every switch to it shows an "add this to Fenvavik" card forever.

@@ -7,7 +7,7 @@ using Drawing = System.Drawing;
 namespace Fenvavik.App;
 
 /// <summary>
-/// A program's own icon, shared by every dictation log row (#26).
+/// A program's own icon, shared by every dictation log row.
 ///
 /// Every row resolves the same file through the same cache, so an icon is
 /// extracted once per program per run.
