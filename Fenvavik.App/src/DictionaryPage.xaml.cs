@@ -518,7 +518,7 @@ public partial class DictionaryPage : UserControl, IRefreshable
         {
             // Snippets expand first, then the word corrections run over the result.
             string expanded = TextShortcutExpander.Apply(text, vocabulary.Shortcuts());
-            corrected = CustomVocabularyMatcher.Apply(expanded, vocabulary.Words(), 0.74);
+            corrected = CustomVocabularyMatcher.Apply(expanded, vocabulary.Words(), CustomVocabularyMatcher.DefaultMinSimilarity);
         }
         catch
         {
