@@ -298,12 +298,12 @@ public partial class ShortcutsPage : UserControl, IRefreshable
     {
         // A prompt goes to whichever slot is recording; the other slot's readout is left as it is.
         var glyph = recorder.Slot == HotkeySlot.Talk ? HotkeyGlyph : NoteGlyph;
-        var caption = recorder.Slot == HotkeySlot.Talk ? HotkeyReadout : NoteReadout;
+        var readout = recorder.Slot == HotkeySlot.Talk ? HotkeyReadout : NoteReadout;
 
         glyph.Text = warning ? Warning : Keyboard;
         glyph.Foreground = Brushes(warning ? "Signal" : "AmberInk");
-        caption.Text = message;
-        caption.Foreground = Brushes(warning ? "Signal" : "AmberInk");
+        readout.Text = message;
+        readout.Foreground = Brushes(warning ? "Signal" : "AmberInk");
     }
 
     /// <summary>
