@@ -102,7 +102,7 @@ public partial class StyleEditorWindow : Window
     {
         // Saves the caller's flag instead of clearing it, because Load calls this while already
         // populating and must stay suppressed until it finishes.
-        bool p = populating;
+        bool wasPopulating = populating;
         // Setting ItemsSource, SelectedValue and IsChecked raises the change handlers; without
         // this they would write half-loaded values back into the draft.
         populating = true;
@@ -124,7 +124,7 @@ public partial class StyleEditorWindow : Window
         // Runs after the toggles are set, since the symbols row depends on the digits toggle just
         // loaded.
         SyncNumberRows();
-        populating = p;
+        populating = wasPopulating;
     }
 
     void BuildPresetChips()
