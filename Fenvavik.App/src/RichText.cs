@@ -44,12 +44,12 @@ public static class RichText
             wash = fill;
         }
 
-        foreach (var style in runs)
+        foreach (var run in runs)
         {
             // Fully qualified because the Run name alone could clash with another Run type in
             // scope.
-            var inline = new System.Windows.Documents.Run(style.Text);
-            if (style.Accent)
+            var inline = new System.Windows.Documents.Run(run.Text);
+            if (run.Accent)
             {
                 inline.Foreground = accent;
                 inline.Background = wash;
