@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Fenvavik.Core;
-using MediaBrush = System.Windows.Media.ImageSource;
+using ImageSource = System.Windows.Media.ImageSource;
 
 namespace Fenvavik.App;
 
@@ -46,7 +46,7 @@ public partial class HistoryPage : UserControl, IRefreshable
         public string? AppPath { get; init; }
 
         /// <summary>The app's icon from <see cref="AppIcons"/>; may be null.</summary>
-        public MediaBrush? Icon { get; init; }
+        public ImageSource? Icon { get; init; }
 
         /// <summary>Whether this transcript is already filed as a note. <see cref="CanSave"/> is the
         /// same condition inverted (<c>IsEnabled</c> wants "can be clicked"), and

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Fenvavik.Core;
 using Fenvavik.Platform;
-using MediaBrush = System.Windows.Media.ImageSource;
+using ImageSource = System.Windows.Media.ImageSource;
 
 namespace Fenvavik.App;
 
@@ -195,5 +195,5 @@ public partial class HomePage : UserControl, IRefreshable
         return local.ToString("MMM d, h:mm tt");
     }
 
-    private sealed record Row(string Header, string Text, MediaBrush? Icon);
+    private sealed record Row(string Header, string Text, ImageSource? Icon);
 }
