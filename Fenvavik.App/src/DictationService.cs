@@ -120,7 +120,7 @@ public sealed class DictationService : IDisposable
         }
         // Warm the decoder once: the first decode after a cold load is slow, and that
         // cost would otherwise land on the user's first dictation.
-        try { transcriber.Transcribe(new float[16000]); } catch { /* don't block startup */ }
+        try { transcriber.Transcribe(new float[Audio.SampleRate]); } catch { /* don't block startup */ }
         lastWarmedAt = Environment.TickCount64;
         DictationTrace.Write(new DictationTraceEntry { Slot = "app", Outcome = "ready", ModelLoadMs = loadClock.Elapsed.TotalMilliseconds });
         // Set before modelReady, so any press stamped earlier is treated as stale in Dictate.
@@ -180,7 +180,7 @@ public sealed class DictationService : IDisposable
         var clock = Stopwatch.StartNew();
         // 16000 samples is one second of silence at 16 kHz. A failed warm leaves lastWarmedAt
         // unchanged, so the next poll tries again.
-        try { transcriber.Transcribe(new float[16000]); } catch { return; }
+        try { transcriber.Transcribe(new float[Audio.SampleRate]); } catch { return; }
         lastWarmedAt = Environment.TickCount64;
         // Trace only warms that were slow (>600 ms).
         if (clock.ElapsedMilliseconds > 600)
@@ -292,13 +292,13 @@ public sealed class DictationService : IDisposable
         if (endedBy) System.Threading.Thread.Sleep(GraceTailMs);
         var samples16 = recorder.Stop();
         // Samples are 16 kHz mono. For example, 4800 samples gives 300 ms, exactly MinAudioMs.
-        audioMs = samples16.Length * 1000.0 / 16000;
+        audioMs = samples16.Length * 1000.0 / Audio.SampleRate;
         if (samples16.Length > 0)
         {
             levels = AudioLevels.Measure(samples16);
             int lead = 0;
             while (lead < samples16.Length && samples16[lead] == 0f) lead++;
-            if (lead > 0) zeroLeadMs = lead * 1000.0 / 16000;
+            if (lead > 0) zeroLeadMs = lead * 1000.0 / Audio.SampleRate;
         }
         // Raw captures are kept on request; only the newest 20.
         if (settings.KeepRawCaptures)
@@ -371,7 +371,7 @@ public sealed class DictationService : IDisposable
                 // The same samples as the decode, spotted alongside it.
                 var copy = (float[])samples16.Clone();
                 spotting = Task.Run(() =>
-                { try { return sp.Run(copy, terms, 3.0f, includeNearMisses: false); } catch { return null; } });
+                { try { return sp.Run(copy, terms, CtcSpotter.DefaultBoost, includeNearMisses: false); } catch { return null; } });
             }
         }
 
@@ -419,7 +419,7 @@ public sealed class DictationService : IDisposable
                 if (hits is { Count: > 0 }) AttachAcousticAliases(vocabularyWords, hits, transcription.Tokens);
             }
             cleaned = TextShortcutExpander.Apply(cleaned, vocabulary.Shortcuts()); // before matching: shortcut text may itself contain a word
-            cleaned = CustomVocabularyMatcher.Apply(cleaned, vocabularyWords, 0.74);
+            cleaned = CustomVocabularyMatcher.Apply(cleaned, vocabularyWords, CustomVocabularyMatcher.DefaultMinSimilarity);
         }
 
         if (string.IsNullOrWhiteSpace(cleaned))
