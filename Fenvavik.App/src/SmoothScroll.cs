@@ -31,7 +31,7 @@ internal static class SmoothScroll
     /// 1/2600 s per pixel: a 130 px notch adds 0.05 s, so 0.19 s in all; a glide reaches the 0.4 s
     /// ceiling at about 676 px.
     /// </summary>
-    private const double SecondsPerPixel = 0.0003846153846153846; // a tenth of a second per 260 px of travel
+    private const double SecondsPerPixel = 1.0 / 2600; // a tenth of a second per 260 px of travel
 
     #endregion
     #region Animatable plumbing
