@@ -106,7 +106,7 @@ public partial class HistoryPage : UserControl, IRefreshable
 
     private void UpdateHeaderSubtitle() =>
         Banner.Subtitle = settings.SaveHistory
-            ? $"Kept only on this PC — the last {200} dictations."
+            ? "Kept only on this PC — the last 200 dictations."
             : "Paused — new dictations aren't being saved.";
 
     /// <summary>Rebuild <see cref="view"/> from <see cref="all"/> by the current search box — never
