@@ -44,9 +44,9 @@ public partial class HomePage : UserControl, IRefreshable
         Refresh();
         // Recompute whenever the gate's numbers change, so the usage beat updates right away
         // rather than on the next nav.
-        gate.Changed += () => Dispatcher.BeginInvoke(new Action(Refresh));
+        gate.Changed += () => Dispatcher.BeginInvoke(Refresh);
         // A rebound hotkey or a changed dictation mode has to repaint the keycap here too.
-        settings.Changed += () => Dispatcher.BeginInvoke(new Action(Refresh));
+        settings.Changed += () => Dispatcher.BeginInvoke(Refresh);
     }
 
     /// <summary>Re-read everything the page shows. Cheap: the history store is capped at 200 entries.</summary>

@@ -40,14 +40,14 @@ public partial class NotesWindow : Window
 
     private readonly NotesStore store;
     private readonly AppSettings settings;
-    private readonly ObservableCollection<NotesWindow.Card> cards = [];
+    private readonly ObservableCollection<Card> cards = [];
     private readonly TextInserter inserter = new();
     private readonly DispatcherTimer refusalTimer = new() { Interval = TimeSpan.FromSeconds(4) };
 
     private nint hwnd;
 
     /// A note waiting to turn out as a click or a drag.
-    private NotesWindow.Card? pressed;
+    private Card? pressed;
     private Point pressedAt;
 
     /// Where the pointer was when a dragged note was let go. Null until then, or when cancelled.
@@ -87,7 +87,7 @@ public partial class NotesWindow : Window
         List.ItemsSource = cards;
         ApplySize();
 
-        store.Changed += () => Dispatcher.BeginInvoke((Action)Sync);
+        store.Changed += () => Dispatcher.BeginInvoke(Sync);
         Sync();
 
         SizeChanged += (_, _) => { if (IsVisible && !gripping) ClampIntoView(); };
@@ -778,7 +778,7 @@ public partial class NotesWindow : Window
         // Where the shelf was left wins. The work area still gets the last word.
         if (store.ShelfPosition is { } saved)
         {
-            FloatingWindow.MoveTo(hwnd, (int)saved.X, (int)saved.Y);
+            FloatingWindow.MoveTo(hwnd, saved.X, saved.Y);
             ClampIntoView();
             return;
         }
