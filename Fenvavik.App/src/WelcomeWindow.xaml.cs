@@ -44,7 +44,7 @@ public partial class WelcomeWindow : Window
     private readonly TelemetryService? telemetry;
     private readonly ShortcutRecorder recorder;
 
-    // The same toggle window=notes answers to, so the practice step and the tray agree about
+    // The same toggle the Notes page answers to, so the practice step and the tray agree about
     // which note is the live one.
     private readonly Action captureNote;
 
@@ -469,7 +469,7 @@ public partial class WelcomeWindow : Window
 
     private void CaptureClicked(object sender, RoutedEventArgs e)
     {
-        // The same door the tray's Capture note and window=notes use — so this note is owned by
+        // The same door the tray's Capture note and the Notes page use — so this note is owned by
         // the tray's live pill like every other, and can't mix its words into a dictation
         // somewhere else, or be stolen by it.
         captureNote();
