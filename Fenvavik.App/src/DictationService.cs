@@ -140,7 +140,7 @@ public sealed class DictationService : IDisposable
                 {
                     var spotClock = Stopwatch.StartNew();
                     spotter = CtcSpotter.Load(dir, SystemInfo.PhysicalCoreCount());
-                    // Log, like Whisper's own load: the capability is otherwise invisible.
+                    // Log, like the speech model's own load: the capability is otherwise invisible.
                     DictationTrace.Write(new DictationTraceEntry { Slot = "app", Outcome = "spotter-ready", ModelLoadMs = spotClock.Elapsed.TotalMilliseconds });
                 }
             }
