@@ -121,9 +121,7 @@ internal sealed class AppCatalog
         var q = query?.Trim() ?? "";
         if (q.Length == 0)
         {
-            var grouped = new List<Entry>();
-            grouped.AddRange(Entries.Where(e => e.Tier != AppTier.Other));
-            return grouped;
+            return [.. Entries.Where(e => e.Tier != AppTier.Other)];
         }
 
         var programs = Ranked(Entries.Where(e => e.Tier != AppTier.Other), q);
@@ -136,15 +134,13 @@ internal sealed class AppCatalog
     /// <summary>Matches ordered by tier, then by how well they match, then by name.</summary>
     private static List<Entry> Ranked(IEnumerable<Entry> source, string query)
     {
-        var ranked = new List<Entry>();
-        ranked.AddRange(source
+        return [.. source
             .Select(entry => (entry, score: Rank(entry, query)))
             .Where(x => x.score >= 0)
             .OrderBy(x => x.entry.Tier)
             .ThenBy(x => x.score)
             .ThenBy(x => x.entry.Display, StringComparer.OrdinalIgnoreCase)
-            .Select(x => x.entry));
-        return ranked;
+            .Select(x => x.entry)];
     }
 
     /// <summary>

@@ -193,9 +193,7 @@ public partial class StylesPage : System.Windows.Controls.UserControl, IRefresha
     {
         if (StyleTabs.Shelf(tab) is not { } shelf)
             return [settings.Formatting];
-        var styles = new List<FormattingStyle>();
-        styles.AddRange(profiles.Where(p => p.Shelf == shelf).Select(p => p.Style));
-        return styles;
+        return [.. profiles.Where(p => p.Shelf == shelf).Select(p => p.Style)];
     }
 
     // --- the shelf banner, the chip cluster, the overflow count -------------------------------
@@ -265,9 +263,7 @@ public partial class StylesPage : System.Windows.Controls.UserControl, IRefresha
     /// </summary>
     private static List<FormattingProfile> Absentees(IEnumerable<FormattingProfile> onShelf, AppCatalog icons)
     {
-        var styles = new List<FormattingProfile>();
-        styles.AddRange(onShelf.Where(p => !icons.Has(p.Match.Executable)));
-        return styles;
+        return [.. onShelf.Where(p => !icons.Has(p.Match.Executable))];
     }
 
     private void ShowAbsent(IReadOnlyList<FormattingProfile> onShelf, AppCatalog icons)
@@ -310,13 +306,11 @@ public partial class StylesPage : System.Windows.Controls.UserControl, IRefresha
     /// </summary>
     private static IReadOnlyList<ShelfOption> ShelfOptions(FormattingProfile profile)
     {
-        var options = new List<ShelfOption>();
-        options.AddRange(StyleShelf.All.Select(category => new ShelfOption(
+        return [.. StyleShelf.All.Select(category => new ShelfOption(
             Id: profile.Id,
             Category: category,
             Label: StyleShelf.Label(category),
-            IsCurrent: category == profile.Shelf)));
-        return options;
+            IsCurrent: category == profile.Shelf))];
     }
 
     private static string Tip(FormattingProfile profile, bool isShadowed)
