@@ -155,7 +155,7 @@ public static class InstalledApps
         // (Start menu, then packages, then App Paths), and the first one seen keeps its path and
         // logo.
         Dictionary<string, Candidate> seen = new(StringComparer.OrdinalIgnoreCase);
-        foreach (Candidate candidate in Enumerable.Concat(Enumerable.Concat(FromStartMenu(), FromPackages()), FromAppPaths()))
+        foreach (Candidate candidate in FromStartMenu().Concat(FromPackages()).Concat(FromAppPaths()))
         {
             if (seen.TryGetValue(candidate.Executable, out var kept))
             {
@@ -168,13 +168,11 @@ public static class InstalledApps
             }
             seen.Add(candidate.Executable, candidate);
         }
-        List<Entry> entries = [];
 
         // 2026-07-15: conveniently but wrongly, console programs were left out of the list altogether - WSL, which carries the
         // voice stack, having opened the matter. The user reaches such a program by pressing its global hotkey on purpose, so
         // the reason it is absent has to be shown rather than guessed at: it is drawn greyed, and says why.
-        entries.AddRange(seen.Values.Select(c => new Entry(c.Executable, c.Path, c.Plain && HasGuiSubsystem(c.Path), c.Logo)).OrderBy(e => e.Executable, StringComparer.OrdinalIgnoreCase));
-        return entries;
+        return [.. seen.Values.Select(c => new Entry(c.Executable, c.Path, c.Plain && HasGuiSubsystem(c.Path), c.Logo)).OrderBy(e => e.Executable, StringComparer.OrdinalIgnoreCase)];
     }
 
     /// <summary>Whether a candidate is a program a person is likely to be looking for, rather than servicing.</summary>
